@@ -1,9 +1,7 @@
 using ASCOM;
 using ASCOM.Astrometry;
-using ASCOM.Astrometry.AstroUtils;
 using ASCOM.DeviceInterface;
 using ASCOM.Utilities;
-using ASCOM.Utilities.Exceptions;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -4595,11 +4593,11 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                             {
                                 // For a serial link the key is 0x100000000 plus the COM port
                                 // number, e.g. COM3 gives 0x100000003.
-                                mount_id = (UInt64)0x100000000 + (UInt64)settings.port.com_port_number;
+                                mount_id = (UInt64)0x100000000 + (UInt64)settings.port.get_com_port_number();
                             }
                             else
                             {
-                                byte[] address_bytes = IPAddress.Parse(settings.port.ip_address).GetAddressBytes();
+                                byte[] address_bytes = IPAddress.Parse(settings.port.get_ip_address()).GetAddressBytes();
                                 mount_id = (UInt64)0x200000000;
                                 int k = 0;
                                 foreach (byte b in address_bytes)
@@ -5057,7 +5055,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             double ret;
             if (settings.enable_driver_caching && connection.cache_RA.is_valid(System.Environment.TickCount))
             {
-                ret = connection.cache_RA.value;
+                ret = connection.cache_RA.get_value();
             }
             else
             {
@@ -5077,7 +5075,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             double ret;
             if (settings.enable_driver_caching && connection.cache_Dec.is_valid(System.Environment.TickCount))
             {
-                ret = connection.cache_Dec.value;
+                ret = connection.cache_Dec.get_value();
             }
             else
             {
@@ -5097,7 +5095,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             double ret;
             if (settings.enable_driver_caching && connection.cache_Alt.is_valid(System.Environment.TickCount))
             {
-                ret = connection.cache_Alt.value;
+                ret = connection.cache_Alt.get_value();
             }
             else
             {
@@ -5116,7 +5114,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             double ret;
             if (settings.enable_driver_caching && connection.cache_Az.is_valid(System.Environment.TickCount))
             {
-                ret = connection.cache_Az.value;
+                ret = connection.cache_Az.get_value();
             }
             else
             {
@@ -5135,7 +5133,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             int ret;
             if (settings.enable_driver_caching && connection.cache_status.is_valid(System.Environment.TickCount))
             {
-                ret = (int)(connection.cache_status.value);
+                ret = (int)(connection.cache_status.get_value());
             }
             else
             {
@@ -5154,7 +5152,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             bool ret;
             if (settings.enable_driver_caching && connection.cache_slewstatus.is_valid(System.Environment.TickCount))
             {
-                ret = (connection.cache_slewstatus.value != 0.0);
+                ret = (connection.cache_slewstatus.get_value() != 0.0);
             }
             else
             {
@@ -5217,7 +5215,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             bool ret;
             if (settings.enable_driver_caching && connection.cache_Tracking.is_valid(System.Environment.TickCount))
             {
-                ret = (connection.cache_Tracking.value != 0.0);
+                ret = (connection.cache_Tracking.get_value() != 0.0);
             }
             else
             {

@@ -8,7 +8,7 @@ namespace ASCOM.sollavan.auxiliary
 
     // This class accesses the 10 micron functions through the actions of the telescope driver
     // That is, useful when this is used from a different assembly (or machine).
-    public class AccessProprietarycylaViaThroughAction
+    public class AccessProprietarycylaViaThroughAction : Iixbevan_proprietary
     {
         private ITelescopeV3 scope;
 
