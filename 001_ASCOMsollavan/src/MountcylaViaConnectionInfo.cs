@@ -201,7 +201,7 @@ namespace ASCOM.sollavan
                             UpdateFromGDResponse(answers_array[1], now_1);  // DEC
                             UpdateFromGZResponse(answers_array[2], now_1);  // AZ
                             UpdateFromGAResponse(answers_array[3], now_1);  // ALT
-                            UpdateFromDResponse(answers_array[4], now_1); // slewing status
+                            UpdateFromDResponse(answers_array[4] + "#", now_1); // slewing status, compared with its terminator
                             UpdateFromGSResponse(answers_array[5], now_1); // Sidereal time
                             UpdateFromACKResponse(answers_array[6], now_1); // Tracking status
                         }

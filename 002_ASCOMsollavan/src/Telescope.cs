@@ -278,7 +278,7 @@ namespace ASCOM.sollavan
             PulseGuideTimerE = null;
             PulseGuideTimerW = null;
             RefractionUpdateTimer = null;
-            last_refraction_time = DateTime.UtcNow;
+            last_refraction_time = DateTime.Now;
         }
 
         /// <summary>
@@ -1806,6 +1806,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                 key = tpe.Current.Key;
                 string[] ret = tpe.Current.Value;
                 ixbevan_properties.Remove(key);
+                ixbevan_properties_already_read[key] = ret;
                 return (ret);
             }
             else
@@ -3849,6 +3850,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                 {
                     throw (new ASCOM.DriverException("Unexpected return value from :Sd"));
                 }
+                last_dec_target = declination;
                 target_dec_has_been_set = true;
             }
             else
@@ -4211,9 +4213,9 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             }
             else if (response == '1')
             {
-                if (TransmitASCIIReceiveByte(":SSC1#") != '1')
+                if (TransmitASCIIReceiveByte(":SSC0#") != '1')
                 {
-                    throw (new DriverException("Unexpected return value from :SSC1#"));
+                    throw (new DriverException("Unexpected return value from :SSC0#"));
                 }
                 return (true);
             }
@@ -4237,9 +4239,9 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                 }
                 return;
             }
-            // This sends ":SSC0" when `correction` is true and ":SSC1" when it is false. The
-            // disable call above sends ":SSC1".
-            if (TransmitASCIIReceiveByte(":SSC" + (correction ? '0' : '1') + "#") != '1')
+            // This sends ":SSC1" when `correction` is true and ":SSC0" when it is false. The
+            // disable call above sends ":SSC0".
+            if (TransmitASCIIReceiveByte(":SSC" + (correction ? '1' : '0') + "#") != '1')
             {
                 throw (new DriverException("unexpected return value from :sscn#"));
             }
@@ -4617,37 +4619,37 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                             {
                                 case 0:
                                     {
-                                        GuideRateRightAscension = 15.0;
+                                        SetGuideRate(15.0);
                                         break;
                                     }
                                 default:
                                     {
-                                        GuideRateRightAscension = 7.5;
+                                        SetGuideRate(7.5);
                                         break;
                                     }
                                 case 2:
                                     {
-                                        GuideRateRightAscension = 5.0;
+                                        SetGuideRate(5.0);
                                         break;
                                     }
                                 case 3:
                                     {
-                                        GuideRateRightAscension = 3.75;
+                                        SetGuideRate(3.75);
                                         break;
                                     }
                                 case 4:
                                     {
-                                        GuideRateRightAscension = 3.0;
+                                        SetGuideRate(3.0);
                                         break;
                                     }
                                 case 5:
                                     {
-                                        GuideRateRightAscension = 2.25;
+                                        SetGuideRate(2.25);
                                         break;
                                     }
                                 case 6:
                                     {
-                                        GuideRateRightAscension = 1.5;
+                                        SetGuideRate(1.5);
                                         break;
                                     }
                             }
@@ -4798,9 +4800,9 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
         {
             get
             {
-                // Diameter and obstruction are in mm, and dividing by 4,000,000 gives m². For
-                // example, D=200 and O=60 give π*(40000-3600)/4e6, about 0.02859 m².
-                return (Math.PI * (settings.optics_diameter * settings.optics_diameter - settings.optics_obstruction * settings.optics_obstruction) / 4000000.0);
+                // The diameter is in mm and the obstruction a fraction of it; dividing by 4,000,000
+                // gives m². For example, D=200 and 0.3 (60 mm) give π*(40000-3600)/4e6, about 0.02859 m².
+                return (Math.PI * (settings.optics_diameter * settings.optics_diameter - (settings.optics_obstruction * settings.optics_diameter) * (settings.optics_obstruction * settings.optics_diameter)) / 4000000.0);
             }
         }
 
@@ -5395,7 +5397,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             TransmitASCIINoAnswer(":Rg" + guide_rate_arcsec_per_s.ToString("00.000", CultureInfo.InvariantCulture) + "#");
             // Firmware before 2.9.11 cannot report the guide rate, so the last value set is
             // remembered and returned by `GetCurrentGuideRate`.
-            if (FirmwareVersion >= Version_management.CreateVersion(2, 9, 11))
+            if (FirmwareVersion < Version_management.CreateVersion(2, 9, 11))
             {
                 current_guide_rate_arcsec_per_s = guide_rate_arcsec_per_s;
             }
@@ -6050,7 +6052,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                     }
                 case DriveRates.driveKing:
                     {
-                        preset_rate = -0.0041;
+                        preset_rate = 0.0041;
                         break;
                     }
             }
@@ -6114,8 +6116,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
         {
             get
             {
-                // `driveSidereal` is not listed, although `SetCurrentTrackingRate` handles it.
-                return (new TrackingRates(new DriveRates[] { DriveRates.driveSolar, DriveRates.driveLunar, DriveRates.driveKing }));
+                return (new TrackingRates(new DriveRates[] { DriveRates.driveSidereal, DriveRates.driveSolar, DriveRates.driveLunar, DriveRates.driveKing }));
             }
         }
 

@@ -298,7 +298,7 @@ namespace ASCOM.sollavan.auxiliary
         public bool ReadBuffer(int buffer_id, int start, int size, out byte[] buffer)
         {
             string param = escape_strarray_to_string(new string[] { buffer_id.ToString(), start.ToString(), size.ToString() });
-            string res = scope.Action("i10m_DeleteBuffer",param);
+            string res = scope.Action("i10m_ReadBuffer",param);
             // The reply is split with the same '|' list format that was used to send the
             // parameters.
             string[] res_array = unescape_string_to_strarray(res);
