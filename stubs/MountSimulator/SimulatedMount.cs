@@ -112,6 +112,18 @@ namespace MountSimulator
         }
 
         /// <summary>
+        /// The tracking rate offsets last set by :RR and :RD (arcsec/s), which the protocol has no
+        /// query for: tests read them here.
+        /// </summary>
+        public double[] RateOffsets()
+        {
+            lock (state_lock)
+            {
+                return (new double[] { ra_offset_rate, dec_offset_rate });
+            }
+        }
+
+        /// <summary>
         /// Starts listening on 127.0.0.1.
         /// </summary>
         /// <param name="port">TCP port, 0 picks a free one</param>
