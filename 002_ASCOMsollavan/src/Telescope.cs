@@ -4589,7 +4589,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                         // `mount_id` keys the shared locks and flags. The mount's own ID is used
                         // when `:GETID#` exists and parses. Otherwise a local key is built that
                         // cannot collide between serial and network links.
-                        if ((FirmwareVersion >= Version_management.CreateVersion(2, 9, 11)) && !UInt64.TryParse(TransmitASCIIReceiveASCII(":GETID#", true), NumberStyles.Integer, CultureInfo.InvariantCulture, out mount_id))
+                        if ((FirmwareVersion < Version_management.CreateVersion(2, 9, 11)) || !UInt64.TryParse(TransmitASCIIReceiveASCII(":GETID#", true), NumberStyles.Integer, CultureInfo.InvariantCulture, out mount_id))
                         {
                             if (settings.port.is_serial())
                             {
