@@ -3525,7 +3525,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                 {
                     SendRefractionData();
                 }
-                TransmitASCIINoAnswer(":M" + direction_code.ToString() + duration.ToString("000", CultureInfo.InvariantCulture) + "#");
+                TransmitASCIINoAnswer(":Mg" + direction_code.ToString() + duration.ToString("000", CultureInfo.InvariantCulture) + "#");
                 // The end times are compared by int subtraction, not by `<`, so the test still
                 // holds when `Environment.TickCount` wraps past `int.MaxValue`. The stored window
                 // is only pushed later, never shortened. A short pulse sent inside a longer one
