@@ -159,116 +159,122 @@ namespace ASCOM.sollavan
             {
                 int now = System.Environment.TickCount;
 
-                if (ethernet)
-                { // Ethernet. All the values are updated with a single transaction.
-                    // When Ginfo is supported the legacy block below is skipped, because
-                    // info_is_available equals info_possible and neither changes inside the loop.
-                    bool info_is_available = info_possible;
-                    if (info_possible)
-                    {
-                        // Any single stale value triggers the whole combined query, so every value
-                        // is refreshed together.
-                        if (cache_RA.is_to_be_updated(now) || cache_Dec.is_to_be_updated(now) || cache_Az.is_to_be_updated(now) || cache_Alt.is_to_be_updated(now) || cache_slewstatus.is_to_be_updated(now) || cache_Tracking.is_to_be_updated(now) || cache_status.is_to_be_updated(now) || cache_siderealtime.is_to_be_updated(now))
+                // The answers are stored under the same lock they are read with, so a driver
+                // command and its invalidate_cache cannot fall in between and leave older values
+                // cached as new.
+                lock (lock_object)
+                {
+                    if (ethernet)
+                    { // Ethernet. All the values are updated with a single transaction.
+                        // When Ginfo is supported the legacy block below is skipped, because
+                        // info_is_available equals info_possible and neither changes inside the loop.
+                        bool info_is_available = info_possible;
+                        if (info_possible)
                         {
-                            // One write carries both queries and the ACK byte (6); the answers are
-                            // read back in the same order: Ginfo and GS terminated by '#', then
-                            // one raw tracking byte.
-                            String query_string = ":Ginfo#:GS#" + (Char)6;
-                            // The entries of the type array must match, one per answer, the
-                            // commands in query_string, or later answers are read as the wrong
-                            // fields and the stream falls out of step.
-                            string[] answers_array = this.TransmitASCIIReceiveASCIIMultiple(query_string, new int[] { 2, 2, 4 }, true);
-                            // The time is taken after the answers arrive, so the cached age counts
-                            // from when the values were received, not from when they were
-                            // requested.
-                            int now_1 = System.Environment.TickCount;
-                            UpdateFromGinfoResponse(answers_array[0], now_1);
-                            UpdateFromGSResponse(answers_array[1], now_1); // Sidereal time
-                            UpdateFromACKResponse(answers_array[2], now_1); // Tracking status
+                            // Any single stale value triggers the whole combined query, so every value
+                            // is refreshed together.
+                            if (cache_RA.is_to_be_updated(now) || cache_Dec.is_to_be_updated(now) || cache_Az.is_to_be_updated(now) || cache_Alt.is_to_be_updated(now) || cache_slewstatus.is_to_be_updated(now) || cache_Tracking.is_to_be_updated(now) || cache_status.is_to_be_updated(now) || cache_siderealtime.is_to_be_updated(now))
+                            {
+                                // One write carries both queries and the ACK byte (6); the answers are
+                                // read back in the same order: Ginfo and GS terminated by '#', then
+                                // one raw tracking byte.
+                                String query_string = ":Ginfo#:GS#" + (Char)6;
+                                // The entries of the type array must match, one per answer, the
+                                // commands in query_string, or later answers are read as the wrong
+                                // fields and the stream falls out of step.
+                                string[] answers_array = this.TransmitASCIIReceiveASCIIMultiple(query_string, new int[] { 2, 2, 4 }, true);
+                                // The time is taken after the answers arrive, so the cached age counts
+                                // from when the values were received, not from when they were
+                                // requested.
+                                int now_1 = System.Environment.TickCount;
+                                UpdateFromGinfoResponse(answers_array[0], now_1);
+                                UpdateFromGSResponse(answers_array[1], now_1); // Sidereal time
+                                UpdateFromACKResponse(answers_array[2], now_1); // Tracking status
                             
+                            }
                         }
-                    }
-                    if (!info_is_available)
-                    {// legacy. No Ginfo command:                        
-                        if (cache_RA.is_to_be_updated(now) || cache_Dec.is_to_be_updated(now) || cache_Az.is_to_be_updated(now) || cache_Alt.is_to_be_updated(now) || cache_slewstatus.is_to_be_updated(now) || cache_Tracking.is_to_be_updated(now) || cache_status.is_to_be_updated(now) || cache_siderealtime.is_to_be_updated(now))
-                        {
-                            String query_string = ":GR#:GD#:GZ#:GA#:D#:GS#" + (Char)6;
-                            // Seven answers: six '#'-terminated strings (GR, GD, GZ, GA, D, GS)
-                            // and one raw byte for the ACK.
-                            string[] answers_array = this.TransmitASCIIReceiveASCIIMultiple(query_string, new int[] { 2, 2, 2, 2, 2, 2, 4 }, true);          
-                            int now_1 = System.Environment.TickCount;
-                            UpdateFromGRResponse(answers_array[0], now_1);  // RA
-                            UpdateFromGDResponse(answers_array[1], now_1);  // DEC
-                            UpdateFromGZResponse(answers_array[2], now_1);  // AZ
-                            UpdateFromGAResponse(answers_array[3], now_1);  // ALT
-                            UpdateFromDResponse(answers_array[4] + "#", now_1); // slewing status, compared with its terminator
-                            UpdateFromGSResponse(answers_array[5], now_1); // Sidereal time
-                            UpdateFromACKResponse(answers_array[6], now_1); // Tracking status
-                        }
-                    }                
-                }
-                else
-                { // serial. Optimize!
-
-                    if (info_possible)
-                    {
-                        // Ginfo also carries status and slew status, but only the four coordinates
-                        // trigger it; slew status is still polled separately through :D# below.
-                        if (cache_RA.is_to_be_updated(now) || cache_Dec.is_to_be_updated(now) || cache_Az.is_to_be_updated(now) || cache_Alt.is_to_be_updated(now))
-                        {
-                            string answers_array = this.TransmitASCIIReceiveASCII(":Ginfo#", true);
-                            int now_1 = System.Environment.TickCount;
-                            UpdateFromGinfoResponse(answers_array, now_1);
-                        }
+                        if (!info_is_available)
+                        {// legacy. No Ginfo command:                        
+                            if (cache_RA.is_to_be_updated(now) || cache_Dec.is_to_be_updated(now) || cache_Az.is_to_be_updated(now) || cache_Alt.is_to_be_updated(now) || cache_slewstatus.is_to_be_updated(now) || cache_Tracking.is_to_be_updated(now) || cache_status.is_to_be_updated(now) || cache_siderealtime.is_to_be_updated(now))
+                            {
+                                String query_string = ":GR#:GD#:GZ#:GA#:D#:GS#" + (Char)6;
+                                // Seven answers: six '#'-terminated strings (GR, GD, GZ, GA, D, GS)
+                                // and one raw byte for the ACK.
+                                string[] answers_array = this.TransmitASCIIReceiveASCIIMultiple(query_string, new int[] { 2, 2, 2, 2, 2, 2, 4 }, true);          
+                                int now_1 = System.Environment.TickCount;
+                                UpdateFromGRResponse(answers_array[0], now_1);  // RA
+                                UpdateFromGDResponse(answers_array[1], now_1);  // DEC
+                                UpdateFromGZResponse(answers_array[2], now_1);  // AZ
+                                UpdateFromGAResponse(answers_array[3], now_1);  // ALT
+                                UpdateFromDResponse(answers_array[4] + "#", now_1); // slewing status, compared with its terminator
+                                UpdateFromGSResponse(answers_array[5], now_1); // Sidereal time
+                                UpdateFromACKResponse(answers_array[6], now_1); // Tracking status
+                            }
+                        }                
                     }
                     else
-                    {
-                        if (cache_RA.is_to_be_updated(now))
+                    { // serial. Optimize!
+
+                        if (info_possible)
                         {
-                            string answer = this.TransmitASCIIReceiveASCII(":GR#", true);
-                            int now_1 = System.Environment.TickCount;
-                            UpdateFromGRResponse(answer, now_1);  // RA
+                            // Ginfo also carries status and slew status, but only the four coordinates
+                            // trigger it; slew status is still polled separately through :D# below.
+                            if (cache_RA.is_to_be_updated(now) || cache_Dec.is_to_be_updated(now) || cache_Az.is_to_be_updated(now) || cache_Alt.is_to_be_updated(now))
+                            {
+                                string answers_array = this.TransmitASCIIReceiveASCII(":Ginfo#", true);
+                                int now_1 = System.Environment.TickCount;
+                                UpdateFromGinfoResponse(answers_array, now_1);
+                            }
                         }
-                        if (cache_Dec.is_to_be_updated(now))
+                        else
                         {
-                            string answer = this.TransmitASCIIReceiveASCII(":GD#", true);
-                            int now_1 = System.Environment.TickCount;
-                            UpdateFromGDResponse(answer, now_1);  // DEC
+                            if (cache_RA.is_to_be_updated(now))
+                            {
+                                string answer = this.TransmitASCIIReceiveASCII(":GR#", true);
+                                int now_1 = System.Environment.TickCount;
+                                UpdateFromGRResponse(answer, now_1);  // RA
+                            }
+                            if (cache_Dec.is_to_be_updated(now))
+                            {
+                                string answer = this.TransmitASCIIReceiveASCII(":GD#", true);
+                                int now_1 = System.Environment.TickCount;
+                                UpdateFromGDResponse(answer, now_1);  // DEC
+                            }
+                            if (cache_Az.is_to_be_updated(now))
+                            {
+                                string answer = this.TransmitASCIIReceiveASCII(":GZ#", true);
+                                int now_1 = System.Environment.TickCount;
+                                UpdateFromGZResponse(answer, now_1);  // AZ
+                            }
+                            if (cache_Alt.is_to_be_updated(now))
+                            {
+                                string answer = this.TransmitASCIIReceiveASCII(":GA#", true);
+                                int now_1 = System.Environment.TickCount;
+                                UpdateFromGAResponse(answer, now_1);  // ALT
+                            }
                         }
-                        if (cache_Az.is_to_be_updated(now))
+                        if (cache_slewstatus.is_to_be_updated(now))
                         {
-                            string answer = this.TransmitASCIIReceiveASCII(":GZ#", true);
+                            // The terminator is kept here because UpdateFromDResponse compares against
+                            // the full text including '#'.
+                            string answer = this.TransmitASCIIReceiveASCII(":D#", false);
                             int now_1 = System.Environment.TickCount;
-                            UpdateFromGZResponse(answer, now_1);  // AZ
+                            UpdateFromDResponse(answer, now_1); // slewing status
                         }
-                        if (cache_Alt.is_to_be_updated(now))
+                        if (cache_Tracking.is_to_be_updated(now))
                         {
-                            string answer = this.TransmitASCIIReceiveASCII(":GA#", true);
+                            // The ACK command answers with a single byte and no terminator, so it must
+                            // be read with ReceiveByte and not with ReceiveASCII.
+                            byte answer = this.TransmitASCIIReceiveByte(((Char)6).ToString());
                             int now_1 = System.Environment.TickCount;
-                            UpdateFromGAResponse(answer, now_1);  // ALT
+                            UpdateFromACKResponse(Encoding.ASCII.GetString(new byte[] { answer }), now_1); // Tracking status
                         }
-                    }
-                    if (cache_slewstatus.is_to_be_updated(now))
-                    {
-                        // The terminator is kept here because UpdateFromDResponse compares against
-                        // the full text including '#'.
-                        string answer = this.TransmitASCIIReceiveASCII(":D#", false);
-                        int now_1 = System.Environment.TickCount;
-                        UpdateFromDResponse(answer, now_1); // slewing status
-                    }
-                    if (cache_Tracking.is_to_be_updated(now))
-                    {
-                        // The ACK command answers with a single byte and no terminator, so it must
-                        // be read with ReceiveByte and not with ReceiveASCII.
-                        byte answer = this.TransmitASCIIReceiveByte(((Char)6).ToString());
-                        int now_1 = System.Environment.TickCount;
-                        UpdateFromACKResponse(Encoding.ASCII.GetString(new byte[] { answer }), now_1); // Tracking status
-                    }
-                    if (cache_siderealtime.is_to_be_updated(now))
-                    {
-                        string answer = this.TransmitASCIIReceiveASCII(":GS#", true);
-                        int now_1 = System.Environment.TickCount;
-                        UpdateFromGSResponse(answer, now_1); // Sidereal time
+                        if (cache_siderealtime.is_to_be_updated(now))
+                        {
+                            string answer = this.TransmitASCIIReceiveASCII(":GS#", true);
+                            int now_1 = System.Environment.TickCount;
+                            UpdateFromGSResponse(answer, now_1); // Sidereal time
+                        }
                     }
                 }
 
