@@ -131,6 +131,7 @@ namespace ASCOM.sollavan
             layout.Controls.Add(text);
             FlowLayoutPanel cell = new FlowLayoutPanel();
             cell.AutoSize = true;
+            cell.WrapContents = false;
             cell.Controls.AddRange(controls);
             layout.Controls.Add(cell);
         }
