@@ -18,7 +18,7 @@ namespace Example
         {
             if (args.Length != 1 && args.Length != 3)
             {
-                Console.Error.WriteLine("usage: Example.exe setup | Example.exe <ip:port> [ra_hours dec_degrees]");
+                Console.Error.WriteLine("usage: Example.exe setup | Example.exe <ip:port or COM<n>> [ra_hours dec_degrees]");
                 return (2);
             }
             IClassFactory factory = new ClassFactory(typeof(Telescope));
