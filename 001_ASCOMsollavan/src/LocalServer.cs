@@ -89,7 +89,8 @@ namespace ASCOM.sollavan
             profile.DeviceType = "Telescope";
             foreach (Type type in ServedClasses())
             {
-                string clsid = "CLSID\\" + type.GUID.ToString("B").ToUpperInvariant();
+                string guid = type.GUID.ToString("B").ToUpperInvariant();
+                string clsid = "CLSID\\" + guid;
                 string progid = Marshal.GenerateProgIdForType(type);
                 string name = ((ServedClassNameAttribute)type.GetCustomAttributes(typeof(ServedClassNameAttribute), false)[0]).DisplayName;
                 Registry.ClassesRoot.DeleteSubKeyTree(clsid, false);
@@ -108,7 +109,7 @@ namespace ASCOM.sollavan
                 using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(progid))
                 {
                     key.SetValue("", name);
-                    key.CreateSubKey("CLSID").SetValue("", type.GUID.ToString("B").ToUpperInvariant());
+                    key.CreateSubKey("CLSID").SetValue("", guid);
                 }
                 profile.Register(progid, name);
             }
