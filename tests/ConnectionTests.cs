@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using ASCOM.DeviceInterface;
@@ -202,6 +203,33 @@ namespace ASCOM.sollavan.Tests
             {
                 listener.Stop();
                 server.Join(5000);
+            }
+        }
+
+        [Fact]
+        public void TheCacheUpdaterNeitherKeepsTheProcessAliveNorEndsItWhenTheMountGoesAway()
+        {
+            using (Rig rig = new Rig("2.13.0"))
+            {
+                MountcylaViaConnectionInfo connection = SharedResources.GetConnectionInfo("127.0.0.1:" + rig.port);
+                Thread updater = (Thread)typeof(MountcylaViaConnectionInfo).GetField("updaterThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
+                Assert.True(updater.IsBackground);
+
+                Exception escaped = null;
+                UnhandledExceptionEventHandler handler = (sender, e) => escaped = (Exception)e.ExceptionObject;
+                AppDomain.CurrentDomain.UnhandledException += handler;
+                try
+                {
+                    rig.mount.Stop();
+                    Assert.True(updater.Join(5000));
+                }
+                finally
+                {
+                    AppDomain.CurrentDomain.UnhandledException -= handler;
+                }
+                Assert.Null(escaped);
+                Thread.Sleep(600);
+                Assert.Throws<DriverException>(() => rig.scope.RightAscension);
             }
         }
 

@@ -295,7 +295,7 @@ namespace ASCOM.sollavan
 
         /// <summary>
         /// On failure it returns false without starting the updater thread, and comm_estabilished
-        /// may still be false. Any socket or serial object already created is left in place.
+        /// may still be false. A socket already created is closed.
         /// </summary>
         private bool DoConnect()
         {    // Warning: mount might be already connected and might be already either COMport or IP.
@@ -326,12 +326,27 @@ namespace ASCOM.sollavan
                 // must_exit has to be cleared before the thread starts, otherwise a thread started
                 // again after a disconnect would exit at once.
                 must_exit = false;
-                updaterThread = new System.Threading.Thread(ConnectionCacheAutoUpdater); // Auto-update of the cache.
+                updaterThread = new System.Threading.Thread(() =>
+                {
+                    // A link that fails or closes ends the updater, not the whole process; the
+                    // driver's calls then query the mount themselves once the cached values expire.
+                    try
+                    {
+                        ConnectionCacheAutoUpdater();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }); // Auto-update of the cache.
+                // A background thread, so a client that exits without disconnecting is not kept alive.
+                updaterThread.IsBackground = true;
                 updaterThread.Start();
                 return true;
             }
             catch (Exception)
             {
+                if (ethernet && (ip_port != null))
+                    ip_port.Close();
                 return false;
             }
         }
