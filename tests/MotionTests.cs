@@ -320,7 +320,7 @@ namespace ASCOM.sollavan.Tests
             {
                 Assert.False(rig.scope.AtHome);
                 rig.scope.FindHome();
-                Rig.WaitUntil(() => rig.scope.AtHome);
+                Assert.True(rig.scope.AtHome);
             }
             using (Rig rig = new Rig())
             {

@@ -2912,7 +2912,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
 
         /// <summary>
         /// commands the mount to search home using :hF#
-        /// afterwards polls the homing status until the mount reports homing in progress
+        /// afterwards polls the homing status until the mount reports it is at home
         /// </summary>
         public void FindHome()
         {
@@ -2937,15 +2937,15 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             int homeing_status;
             do
             {
-                // The loop runs until the mount reports homing in progress (2). A reply of 0 after
-                // `:hF#` means homing did not start.
+                // The loop runs while the mount reports homing in progress (2) and ends at home
+                // (1). A reply of 0 after `:hF#` means homing did not start.
                 homeing_status = GetHomingStatus();
                 if (homeing_status == 0)
                 {
                     throw (new DriverException("Unable to complete homing"));
                 }
             }
-            while (homeing_status != 2);
+            while (homeing_status != 1);
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace MountSimulator
         private static readonly CultureInfo inv = CultureInfo.InvariantCulture;
         private const double rad = Math.PI / 180.0;
         private const int max_slew_rate = 15;   // deg/s, answered by :GMsb#
-        private const int min_homing_ms = 100;  // the driver's FindHome must see '2' at least once
+        private const int min_homing_ms = 100;  // homing takes a while, so the driver's FindHome waits through '2'
 
         // Commands with an argument, longest first where one name starts another.
         private static readonly string[] arg_prefixes =
