@@ -192,6 +192,9 @@ namespace ASCOM.sollavan.Tests
                 try
                 {
                     Assert.Throws<DriverException>(() => { scope.Connected = true; });
+                    // refused, the driver lets go of the link at once
+                    Assert.False(scope.Connected);
+                    Assert.True(server.Join(5000));
                 }
                 finally
                 {

@@ -4472,7 +4472,8 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                         else
                         {
                             // Any reply without the "cylavia " prefix is rejected before further
-                            // setup. The connection is still left open at this point.
+                            // setup, and the connection is closed again.
+                            CloseCommunication();
                             throw (new DriverException("Invalid product ID for this driver - check that your mount is supported."));
                         }
                         // valid device attached
