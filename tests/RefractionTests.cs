@@ -45,6 +45,26 @@ namespace ASCOM.sollavan.Tests
         }
 
         [Fact]
+        public void RefractionTimerKeepsTheDataPendingWhenTheMountGoesAway()
+        {
+            string file = Path.GetTempFileName();
+            try
+            {
+                using (Rig rig = new Rig("2.13.0", "GM1000HPS", "enable_refraction_update=True", "refraction_update_time=0", "refraction_update_file=" + file))
+                {
+                    rig.mount.Stop();
+                    File.WriteAllText(file, DateTime.Now.AddSeconds(5).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + ";987.6;-5.4\r\n");
+                    typeof(Telescope).GetMethod("RefractionUpdateTimerCallback", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { rig.scope });
+                    Assert.True((bool)typeof(Telescope).GetField("last_refraction_pending", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rig.scope));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void RefractionFileParserTakesBothDateFormsAndIgnoresBadOrOlderLines()
         {
             Rig.WriteProfile("127.0.0.1:1");

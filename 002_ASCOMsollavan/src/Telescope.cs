@@ -3148,6 +3148,11 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                         sstate.PulseGuide(guideDirection, residual_guide);
                     }
                 }
+                catch (DriverException)
+                {
+                    // The mount refused the rest of the pulse or could not be reached: the rest is
+                    // dropped, instead of ending the process from the timer.
+                }
                 finally
                 {
                     Monitor.Exit(operation_lock);
@@ -3333,7 +3338,11 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             }
             catch (IOException)
             {
-                // Other exceptions are not caught here, only `IOException`.
+                return (false);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // a file this user may not read
                 return (false);
             }
         }
@@ -3402,6 +3411,11 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                                 }
                         }
                     }
+                }
+                catch (DriverException)
+                {
+                    // The mount refused the data or could not be reached: it stays pending and is
+                    // sent again on a later tick, instead of ending the process from the timer.
                 }
                 finally
                 {
