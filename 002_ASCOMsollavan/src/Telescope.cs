@@ -2492,9 +2492,10 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                 {
                     p = data_length - i;
                 }
-                // On a failed write this returns early, and the allocated buffer is not deleted.
+                // On a failed write the allocated buffer is deleted and this returns early.
                 if (!WriteBuffer(buffer_id, i, data, i, p))
                 {
+                    DeleteBuffer(buffer_id);
                     return (false);
                 }
             }
@@ -2586,7 +2587,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             // Names starting with "COM" are taken as serial ports and must exist on this machine.
             // Anything else is parsed as "IPv4[:port]", with port 3490 when none is given. IPv6 is
             // rejected.
-            if (address_string.Substring(0, 3) == "COM")
+            if (address_string.StartsWith("COM", StringComparison.Ordinal))
             {
                 Serial serial = new Serial();
                 string[] COMPorts = serial.AvailableCOMPorts;
