@@ -146,10 +146,10 @@ namespace ASCOM.sollavan
         { // Runs as a thread. Automatically update the cache of coordinates to be returned to the main software.
 
             // Check on the mount about the version for optimization
-            bool backslash_hash_format_used;
+            bool is_simulated;
             // Runs once when the thread starts; the version decides for the whole session whether
             // the single Ginfo command can replace several separate queries.
-            UInt64 mount_numeric_version = Version_management.ParseVersionString(this.TransmitASCIIReceiveASCII(":GVN#", true), out backslash_hash_format_used);
+            UInt64 mount_numeric_version = Version_management.ParseVersionString(this.TransmitASCIIReceiveASCII(":GVN#", true), out is_simulated);
             bool info_possible = false;
             // Ginfo is used only when the mount reports version 2.12.4 or later.
             if (mount_numeric_version >= Version_management.CreateVersion(2, 12, 4))
@@ -417,8 +417,8 @@ namespace ASCOM.sollavan
             }
             else
             {
-                byte[] ta = { value };
-                serial_port.TransmitBinary(ta);
+                byte[] data = { value };
+                serial_port.TransmitBinary(data);
             }
         }
         private byte ReceiveByte()
@@ -485,8 +485,8 @@ namespace ASCOM.sollavan
             }
             else
             {
-                byte[] tt = { terminator };
-                return serial_port.ReceiveTerminatedBinary(tt);
+                byte[] terminators = { terminator };
+                return serial_port.ReceiveTerminatedBinary(terminators);
             }
         }
 
@@ -496,8 +496,8 @@ namespace ASCOM.sollavan
             // The terminator must map to exactly one ASCII byte.
             if (term_array.Length != 1)
             { throw new InvalidOperationException("Invalid terminator"); }
-            byte[] ansv = ReceiveTerminated(term_array[0]);
-            return Encoding.ASCII.GetString(ansv);
+            byte[] answer = ReceiveTerminated(term_array[0]);
+            return Encoding.ASCII.GetString(answer);
         }
         /// <summary>
         /// The terminating 'L' or 'S' is consumed but not included in the returned string, so the
@@ -819,13 +819,13 @@ namespace ASCOM.sollavan
         /// </summary>
         public static object GetLockOperation(ulong mount_id)
         {
-            object foo;
-            if (!lock_map_operation.TryGetValue(mount_id, out foo))
+            object operation_lock;
+            if (!lock_map_operation.TryGetValue(mount_id, out operation_lock))
             {
-                foo = new object();
-                lock_map_operation.Add(mount_id, foo);
+                operation_lock = new object();
+                lock_map_operation.Add(mount_id, operation_lock);
             }
-            return foo;
+            return operation_lock;
         }
         private static Dictionary<ulong, mount_shared_flags> mount_shared_settings_dictionary = new Dictionary<ulong, mount_shared_flags>();
         public class mount_shared_flags
@@ -840,13 +840,13 @@ namespace ASCOM.sollavan
         /// </summary>
         public static mount_shared_flags GetMountSharedFlags(ulong mount_id)
         {
-            mount_shared_flags foo;
-            if (!mount_shared_settings_dictionary.TryGetValue(mount_id, out foo))
+            mount_shared_flags flags;
+            if (!mount_shared_settings_dictionary.TryGetValue(mount_id, out flags))
             {
-                foo = new mount_shared_flags();
-                mount_shared_settings_dictionary.Add(mount_id, foo);
+                flags = new mount_shared_flags();
+                mount_shared_settings_dictionary.Add(mount_id, flags);
             }
-            return foo;
+            return flags;
         }
 
 

@@ -1801,10 +1801,10 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             {
                 // `SortedDictionary` enumerates in key order, so properties come out
                 // alphabetically, and each one is removed once returned.
-                SortedDictionary<string, string[]>.Enumerator tpe = ixbevan_properties.GetEnumerator();
-                tpe.MoveNext();
-                key = tpe.Current.Key;
-                string[] ret = tpe.Current.Value;
+                SortedDictionary<string, string[]>.Enumerator enumerator = ixbevan_properties.GetEnumerator();
+                enumerator.MoveNext();
+                key = enumerator.Current.Key;
+                string[] ret = enumerator.Current.Value;
                 ixbevan_properties.Remove(key);
                 ixbevan_properties_already_read[key] = ret;
                 return (ret);
@@ -2108,11 +2108,11 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             // Every element, including the last, is followed by '|'. '|' and '\' inside elements
             // are backslash-escaped. For example, {"a|b","c"} becomes "a\|b|c|".
             string str = "";
-            foreach(string sa_ in sa)
+            foreach(string element in sa)
             {
-                for (int i = 0; i < sa_.Length; i++)
+                for (int i = 0; i < element.Length; i++)
                 {
-                    char c = sa_[i];
+                    char c = element[i];
                     if (c == '|')
                     {
                         str += "\\|";
@@ -3979,7 +3979,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                 // getting works, setting does not - workaround
                 slew_command = ":MA#";
                 double alt, az;
-                GetAltAzFromScopeTarget(out alt, out az);
+                GetAltAzFromScopeTarget(out az, out alt);
                 double ra = GetRAFromScopeTarget();
                 double de = GetDecFromScopeTarget();
                 if (conversion_needed())
@@ -5174,14 +5174,14 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             }
             else
             {
-                string tmp = TransmitASCIIReceiveASCII(":D#", false);
+                string reply = TransmitASCIIReceiveASCII(":D#", false);
                 // The `:D#` reply is kept with its terminator. "\x7f#" (a distance bar) means
                 // slewing, and a bare "#" means stopped.
-                if (tmp == "\x7f#")
+                if (reply == "\x7f#")
                 {
                     ret = true;
                 }
-                else if (tmp == "#")
+                else if (reply == "#")
                 {
                     ret = false;
                 }
