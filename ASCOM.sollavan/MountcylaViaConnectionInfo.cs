@@ -509,8 +509,8 @@ namespace ASCOM.sollavan
             while (true)
             {
                 byte c = ReceiveByte();
-                if (c == (byte)'L') break;
-                if (c == (byte)'S') break;
+                if (c == 'L') break;
+                if (c == 'S') break;
                 ret += (char)c;
             }
             return ret;

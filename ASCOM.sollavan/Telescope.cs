@@ -902,8 +902,7 @@ namespace ASCOM.sollavan
                         }
                     case "SetProperty":
                         {
-                            string parameters = actionParameters;
-                            string[] parameter_vector = unescape_string_to_strarray(parameters);
+                            string[] parameter_vector = unescape_string_to_strarray(actionParameters);
                             if (parameter_vector.Count() != 2)
                             {
                                 throw (new ActionNotImplementedException("Action"));
@@ -2744,13 +2743,13 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                         _axisRates[0][1].Minimum = 0.0;
                         // The primary-axis maximum is scaled by the RA ratio. For example, a
                         // GM4000 at 5 deg/s reports 3.75 deg/s.
-                        _axisRates[0][1].Maximum = ((double)MaxSlewRateDegS) * get_ra_ratio();
+                        _axisRates[0][1].Maximum = MaxSlewRateDegS * get_ra_ratio();
                         return (_axisRates[0]);
                     }
                 case TelescopeAxes.axisSecondary:
                     {
                         _axisRates[1][1].Minimum = 0.0;
-                        _axisRates[1][1].Maximum = (double)MaxSlewRateDegS;
+                        _axisRates[1][1].Maximum = MaxSlewRateDegS;
                         return (_axisRates[1]);
                     }
                 case TelescopeAxes.axisTertiary:
@@ -3951,11 +3950,8 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                 throw (new ASCOM.ValueNotSetException());
             }
             // :Ga, :Gz
-            double alt, az;
-            alt = Util.DecodeLXString(TransmitASCIIReceiveASCII(":Ga#", true), ":*ß");
-            az = Util.DecodeLXString(TransmitASCIIReceiveASCII(":Gz#", true), ":*ß");
-            azimuth = az;
-            altitude = alt;
+            altitude = Util.DecodeLXString(TransmitASCIIReceiveASCII(":Ga#", true), ":*ß");
+            azimuth = Util.DecodeLXString(TransmitASCIIReceiveASCII(":Gz#", true), ":*ß");
         }
 
         /// <summary>
@@ -4674,10 +4670,10 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                         // check if unattended flip is enabled for up to 10 minutes
                         if(this.settings.enable_unattended_flip_was_checked)
                         {
-                            // FileTime counts 100 ns units, so 10*60*10000000 = 6,000,000,000
-                            // units is 10 minutes. Unattended flip is enabled only if it was
-                            // ticked within the last 10 minutes before connecting.
-                            if((DateTime.UtcNow.ToFileTimeUtc() - this.settings.enable_unattended_flip_time) < 10L * 60 * 10000000)
+                            // FileTime counts 100 ns units, so enable_unattended_flip_timeout
+                            // (600*10000000 units) is 10 minutes. Unattended flip is enabled only
+                            // if it was ticked within the last 10 minutes before connecting.
+                            if((DateTime.UtcNow.ToFileTimeUtc() - this.settings.enable_unattended_flip_time) < DriverSettings.enable_unattended_flip_timeout)
                             {
                                 this.settings.enable_unattended_flip = true;
                             }
@@ -5157,7 +5153,7 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
             {
                 ret = GetStatus();
                 int ticks_passed = System.Environment.TickCount;
-                connection.cache_status.store_value((double)ret, ticks_passed);
+                connection.cache_status.store_value(ret, ticks_passed);
             }
             return (ret);
         }
@@ -6156,17 +6152,14 @@ new CommandTableElement(":MSao", 0, 0, 3, Version_management.CreateVersion(2,15,
                     double last_date = Util.DecodeLXString(TransmitASCIIReceiveASCII(":GJD#", true), "");
                     // OADate 0 is Julian date 2415018.5. For example, JD 2451545.0 maps to OADate
                     // 36526.5.
-                    DateTime d = DateTime.FromOADate(last_date - 2415018.5);
-                    return (d);
+                    return (DateTime.FromOADate(last_date - 2415018.5));
                 }
             }
             set
             {
                 if (is_simulated_mount)
                 {
-                    DateTime dtnow = System.DateTime.UtcNow;
-                    double offset_dzero = dtnow.ToOADate();
-                    OADate_offset_simulated = value.ToOADate() - offset_dzero;
+                    OADate_offset_simulated = value.ToOADate() - DateTime.UtcNow.ToOADate();
                 }
                 else
                 {

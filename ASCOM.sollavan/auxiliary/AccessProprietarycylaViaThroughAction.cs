@@ -57,7 +57,7 @@ namespace ASCOM.sollavan.auxiliary
                 if (b == '$')
                     r += "$$";
                 else if (b == '#' || b == ',' || b <= 31 || b >= 127)
-                    r += "$" + ((int)b).ToString("x2", System.Globalization.CultureInfo.InvariantCulture);
+                    r += "$" + b.ToString("x2", System.Globalization.CultureInfo.InvariantCulture);
                 else
                     r += (char)b;
             }
