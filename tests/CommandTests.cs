@@ -33,7 +33,7 @@ namespace ASCOM.sollavan.Tests
     }
 
     /// <summary>
-    /// Job 5: reading the position and state, through the cache updater, LX decoding and the J2000
+    /// Reading the position and state, through the cache updater, LX decoding and the J2000
     /// conversion.
     /// </summary>
     public class PositionTests
@@ -100,7 +100,7 @@ namespace ASCOM.sollavan.Tests
     }
 
     /// <summary>
-    /// Job 12: the site and the mount's date and time.
+    /// The site and the mount's date and time.
     /// </summary>
     public class SiteAndTimeTests
     {
@@ -146,7 +146,7 @@ namespace ASCOM.sollavan.Tests
     }
 
     /// <summary>
-    /// Job 14: raw commands checked against the command validation table.
+    /// Raw commands checked against the command validation table.
     /// </summary>
     public class RawCommandTests
     {

@@ -13,7 +13,7 @@ using Xunit;
 namespace ASCOM.sollavan.Tests
 {
     /// <summary>
-    /// Job 4: connect and disconnect over TCP or a serial port, identify the model and firmware,
+    /// Connect and disconnect over TCP or a serial port, identify the model and firmware,
     /// apply the settings, and share one connection between driver instances.
     /// </summary>
     public class ConnectionTests
@@ -261,7 +261,7 @@ namespace ASCOM.sollavan.Tests
     }
 
     /// <summary>
-    /// Job 17: the driver's description, versions, capabilities, alignment mode and optics.
+    /// The driver's description, versions, capabilities, alignment mode and optics.
     /// </summary>
     public class DriverInfoTests
     {

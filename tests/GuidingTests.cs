@@ -6,11 +6,11 @@ using Xunit;
 namespace ASCOM.sollavan.Tests
 {
     /// <summary>
-    /// Jobs 9, 10 and 11: tracking and rates, pulse guiding, and move axis.
+    /// Tracking and rates, pulse guiding, and move axis.
     /// </summary>
     public class GuidingTests
     {
-        // ---------------------------------------------------------------- job 9: tracking and rates
+        // ---------------------------------------------------------------- tracking and rates
 
         [Fact]
         public void TrackingSwitchesAndRateOffsetsReachTheMount()
@@ -55,7 +55,7 @@ namespace ASCOM.sollavan.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 10: pulse guiding
+        // ---------------------------------------------------------------- pulse guiding
 
         [Fact]
         public void PulseGuideOver999msKeepsGuidingAndMovesForTheWholeDuration()
@@ -92,7 +92,7 @@ namespace ASCOM.sollavan.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 11: move axis
+        // ---------------------------------------------------------------- move axis
 
         [Fact]
         public void MoveAxisMovesRightAscensionUntilStopped()

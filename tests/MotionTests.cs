@@ -10,7 +10,7 @@ using Xunit;
 namespace ASCOM.sollavan.Tests
 {
     /// <summary>
-    /// Jobs 6, 7 and 8: slew, sync, and park, unpark, set park and find home.
+    /// Slew, sync, and park, unpark, set park and find home.
     /// </summary>
     public class MotionTests
     {
@@ -142,7 +142,7 @@ namespace ASCOM.sollavan.Tests
             Assert.InRange(Math.IEEERemainder(scope.Azimuth - az, 360.0), -0.05, 0.05);
         }
 
-        // ---------------------------------------------------------------- job 6: slew
+        // ---------------------------------------------------------------- slew
 
         [Fact]
         public void SlewToCoordinatesEndsAtTheTargetAndTheTargetReadsBackAsSet()
@@ -248,7 +248,7 @@ namespace ASCOM.sollavan.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 7: sync
+        // ---------------------------------------------------------------- sync
 
         [Fact]
         public void SyncPutsThePositionAtTheTarget()
@@ -290,7 +290,7 @@ namespace ASCOM.sollavan.Tests
             }
         }
 
-        // ---------------------------------------------------------------- job 8: park and home
+        // ---------------------------------------------------------------- park and home
 
         [Fact]
         public void ParkGoesToTheParkPositionAndSetParkMovesIt()

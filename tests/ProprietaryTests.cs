@@ -8,8 +8,8 @@ using Xunit;
 namespace ASCOM.sollavan.Tests
 {
     /// <summary>
-    /// Job 15 (actions and the Action client) and job 16 (the proprietary API: properties,
-    /// buffers, binary properties, SetAddress).
+    /// Actions and the Action client, and the proprietary API: properties, buffers, binary
+    /// properties, SetAddress.
     /// </summary>
     public class ProprietaryTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace ASCOM.sollavan.Tests
 {
     /// <summary>
-    /// Job 13: the refraction timer reads pressure and temperature from a file and sends them to the mount.
+    /// The refraction timer reads pressure and temperature from a file and sends them to the mount.
     /// </summary>
     public class RefractionTests
     {

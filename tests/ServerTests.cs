@@ -8,7 +8,7 @@ using Xunit;
 namespace ASCOM.sollavan.Tests
 {
     /// <summary>
-    /// Jobs 1 and 2: the local server registers the driver and its class factory serves it.
+    /// The local server registers the driver and its class factory serves it.
     /// </summary>
     public class ServerTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace ASCOM.sollavan.Tests
 {
     /// <summary>
-    /// Job 3: the setup dialog shows the stored settings and saves what the user confirms.
+    /// The setup dialog shows the stored settings and saves what the user confirms.
     /// </summary>
     public class SetupDialogTests
     {
